@@ -1,0 +1,54 @@
+using System;
+using System.Windows.Forms;
+
+using System.IO;
+
+namespace Mail
+{
+    /// <summary>
+    /// Uploads a sample file as a mail attachment over SMTP and reports the outcome to the user in
+    /// a message box instead of throwing.
+    /// </summary>
+    class Mail
+    {
+        public static void SendMail(string file, string sendemail, string receiveemail, string subject, string body, string user, string passwd)
+        {
+            try
+            {
+                System.Net.Mail.MailMessage mailMsg = null;
+                mailMsg = new System.Net.Mail.MailMessage(sendemail, receiveemail);
+                //设置邮件的主题
+                mailMsg.Subject = subject;
+                //设置邮件内容
+                mailMsg.Body = body;
+                //给邮件添加附件
+                string mailattach = file;
+                // The file is attached as generic binary, so the receiving side gets raw bytes
+                // regardless of the file's extension.
+                System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(mailattach, "application/octet-stream");
+                System.Net.Mime.ContentDisposition disposition = attachment.ContentDisposition;
+                // Copies the file's creation, write and access times into the attachment header so
+                // the receiver sees the sample's original dates.
+                disposition.CreationDate = System.IO.File.GetCreationTime(mailattach);
+                disposition.ModificationDate = System.IO.File.GetLastWriteTime(mailattach);
+                disposition.ReadDate = System.IO.File.GetLastAccessTime(mailattach);
+                mailMsg.Attachments.Add(attachment);
+                //通过SMTP服务器地址构造SmtpClient类的对象      
+                System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient("smtp.126.com", 25);
+                //设置认证方式和验证信息,验证邮件发送用户的邮箱名和密码    
+                smtp.Credentials = new System.Net.NetworkCredential(user, passwd);
+                //使用构造的mailMsg对象发送邮件
+                smtp.Send(mailMsg);
+                MessageBox.Show("样本上传成功", "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            catch (Exception err)
+            {
+                // Any failure, from a missing file to a rejected login, ends here and only its
+                // message is shown.
+                MessageBox.Show(err.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            
+        }
+
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using ICSharpCode.SharpZipLib.Zip;
+
+namespace ZipOneCode.ZipProvider
+{
+    public class ZipHelper
+    {
+        /// <summary>
+        /// 打包指定目录下的所有文件或指定的文件
+        /// </summary>
+        /// <param name="sourceFilePath">需要打包的文件或路径</param>
+        /// <param name="destinationZipFilePath">打包后的文件路径</param>
+        public static void CreateZip(string sourceFilePath, string destinationZipFilePath)
+        {
+            // Forces a trailing separator so the root works as a prefix for entry names; for
+            // example, "C:\data" becomes "C:\data\".
+            if (sourceFilePath[sourceFilePath.Length - 1] != System.IO.Path.DirectorySeparatorChar)
+                sourceFilePath += System.IO.Path.DirectorySeparatorChar;
+            ZipOutputStream zipStream = new ZipOutputStream(File.Create(destinationZipFilePath));
+            // Compression level on SharpZipLib's 0–9 scale.
+            zipStream.SetLevel(6);
+            // The root is passed unchanged as staticFile so that every nested file's entry name is
+            // taken relative to it.
+            CreateZipFiles(sourceFilePath, zipStream, sourceFilePath);
+            // Finish writes the archive's central directory; Close then closes the stream and the
+            // file under it.
+            zipStream.Finish();
+            zipStream.Close();
+        }
+
+        #region 打包帮助相关函数
+        private static void CreateZipFiles(string sourceFilePath, ZipOutputStream zipStream,string staticFile)
+        {
+            string[] filesArray = Directory.GetFileSystemEntries(sourceFilePath);
+            
+            foreach (string file in filesArray)
+            {
+                if (Directory.Exists(file))                     //如果当前是文件夹，递归
+                {
+                    CreateZipFiles(file, zipStream,staticFile);
+                }
+
+                else                                            //如果是文件，开始压缩
+                {
+                    FileStream fileStream = System.IO.File.OpenRead(file);
+
+                    // Each file is read whole into memory, sized by its length.
+                    byte[] buffer = new byte[fileStream.Length];
+                    fileStream.Read(buffer, 0, buffer.Length);
+                    // With root "C:\data\", the cut falls after the root's last backslash, so
+                    // "C:\data\sub\a.txt" is stored as "sub\a.txt".
+                    string tempFile = file.Substring(staticFile.LastIndexOf("\\") + 1);
+                    ZipEntry entry = new ZipEntry(tempFile);
+
+                    entry.DateTime = DateTime.Now;
+                    entry.Size = fileStream.Length;
+                    fileStream.Close();
+ 
+                    zipStream.PutNextEntry(entry);
+                    zipStream.Write(buffer, 0, buffer.Length);
+                }
+
+            }
+        }
+        #endregion
+    }
+}
