@@ -15,6 +15,12 @@ namespace Scanner
     class Scanner
     {
         [DllImport("wscan.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern IntPtr ws_create_engine();
+
+        [DllImport("wscan.dll", CallingConvention = CallingConvention.Cdecl)]
+        public static extern void ws_free_engine(IntPtr engine);
+
+        [DllImport("wscan.dll", CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr ws_get_log_man(IntPtr engine);
 
         [DllImport("wscan.dll", CallingConvention = CallingConvention.Cdecl)]

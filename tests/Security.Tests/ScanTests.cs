@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Drawing;
+using System.Windows.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Security.Tests
+{
+    public class ScanTests
+    {
+        internal const string Eicar = @"X5O!P%@AP[4\PZX54(P^)7CC)7}$EICAR-STANDARD-ANTIVIRUS-TEST-FILE!$H+H*";
+
+        internal static T Find<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+
+        internal static string NewFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllText(Path.Combine(dir, "clean.txt"), "nothing here");
+            File.WriteAllText(Path.Combine(dir, "eicar.com"), Eicar);
+            File.WriteAllText(Path.Combine(dir, "sub", "odd.bin"), "xx WSCAN-SUSPICIOUS-TEST-FILE xx");
+            return dir;
+        }
+
+        /// <summary>Clicks scan on the folder and pumps the window until the scan thread ends.</summary>
+        internal static void Scan(MainForm form, string dir)
+        {
+            Find<TextBox>(form, "txtFolder").Text = dir;
+            Find<Button>(form, "btnScan").PerformClick();
+            while (!form.scan_thread.Join(10))
+                Application.DoEvents();
+            Application.DoEvents();
+        }
+
+        /// <summary>
+        /// Runs the action and closes the first message box that opens, on any thread; returns its
+        /// text, or null when none opened within the wait.
+        /// </summary>
+        internal static string CloseBox(Action action, int wait_ms = 10000)
+        {
+            string text = null;
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                foreach (Form box in Application.OpenForms)
+                {
+                    if (text == null && box.GetType().Name == "MessageBoxForm")
+                    {
+                        text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                        box.BeginInvoke(new MethodInvoker(box.Close));
+                    }
+                }
+            };
+            timer.Start();
+            action();
+            DateTime end = DateTime.Now.AddMilliseconds(wait_ms);
+            while (text == null && DateTime.Now < end)
+                Application.DoEvents();
+            timer.Dispose();
+            return text;
+        }
+
+        [Fact]
+        public void ScanListsHitsWithRiskThreeInRed()
+        {
+            string dir = NewFolder();
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Scan(form, dir);
+                ListView report = Find<ListView>(form, "lvReport");
+                Assert.Equal(2, report.Items.Count);
+                ListViewItem eicar = report.Items[0];
+                Assert.Equal(new[] { Path.Combine(dir, "eicar.com"), "3", "EICAR-Test-File", "68", File.GetLastWriteTime(eicar.Text).ToString("yyyy-MM-dd") },
+                    new[] { eicar.SubItems[0].Text, eicar.SubItems[1].Text, eicar.SubItems[2].Text, eicar.SubItems[3].Text, eicar.SubItems[4].Text });
+                Assert.Equal(Color.Red, eicar.SubItems[2].ForeColor);
+                ListViewItem odd = report.Items[1];
+                Assert.Equal(Path.Combine(dir, "sub", "odd.bin"), odd.Text);
+                Assert.Equal("2", odd.SubItems[1].Text);
+                Assert.NotEqual(Color.Red, odd.SubItems[2].ForeColor);
+                Assert.Equal("扫描统计：扫描文件 3     可疑文件 2", Find<Label>(form, "lblStatus").Text);
+            }
+        }
+
+        [Fact]
+        public void StopEndsTheScanWithoutMessage()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            for (int i = 0; i < 3000; i++)
+                File.WriteAllText(Path.Combine(dir, i + ".txt"), "clean");
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                Label status = Find<Label>(form, "lblStatus");
+                string box = CloseBox(delegate
+                {
+                    Find<TextBox>(form, "txtFolder").Text = dir;
+                    Find<Button>(form, "btnScan").PerformClick();
+                    while (status.Text == "")
+                        Application.DoEvents();
+                    Find<Button>(form, "btnStop").PerformClick();
+                    Assert.True(form.scan_thread.Join(5000));
+                }, 1000);
+                Assert.Null(box);
+                Assert.DoesNotContain("扫描文件 3000 ", status.Text);
+            }
+        }
+
+        [Fact]
+        public void MissingFolderShowsScanError()
+        {
+            using (MainForm form = new MainForm())
+            {
+                form.Show();
+                string box = CloseBox(delegate
+                {
+                    Find<TextBox>(form, "txtFolder").Text = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+                    Find<Button>(form, "btnScan").PerformClick();
+                });
+                Assert.StartsWith("扫描出错: ", box);
+                Assert.True(form.scan_thread.Join(5000));
+            }
+        }
+    }
+}
