@@ -1,19 +1,24 @@
 using System;
+using System.Collections.Specialized;
+using System.Configuration;
 using System.Drawing;
+using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using ZipOneCode.ZipProvider;
 
 namespace Security
 {
     /// <summary>
     /// The main window: a folder to scan, scan and stop buttons, the report of hits and the status
-    /// line that Scanner.ScanBegin fills.
+    /// line that Scanner.ScanBegin fills. A selected hit can be uploaded as a sample.
     /// </summary>
     public class MainForm : Form
     {
         private TextBox txtFolder = new TextBox();
         private Button btnScan    = new Button();
         private Button btnStop    = new Button();
+        private Button btnUpload  = new Button();
         private ListView lvReport = new ListView();
         private Label lblStatus   = new Label();
 
@@ -27,18 +32,23 @@ namespace Security
             ClientSize = new Size(760, 480);
 
             txtFolder.Name = "txtFolder";
-            txtFolder.SetBounds(12, 12, 500, 23);
+            txtFolder.SetBounds(12, 12, 424, 23);
             txtFolder.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             btnScan.Name = "btnScan";
             btnScan.Text = "扫描";
-            btnScan.SetBounds(524, 11, 70, 25);
+            btnScan.SetBounds(448, 11, 70, 25);
             btnScan.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnScan.Click += new EventHandler(btnScan_Click);
             btnStop.Name = "btnStop";
             btnStop.Text = "停止";
-            btnStop.SetBounds(600, 11, 70, 25);
+            btnStop.SetBounds(524, 11, 70, 25);
             btnStop.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnStop.Click += new EventHandler(btnStop_Click);
+            btnUpload.Name = "btnUpload";
+            btnUpload.Text = "上传样本";
+            btnUpload.SetBounds(600, 11, 90, 25);
+            btnUpload.Anchor = AnchorStyles.Top | AnchorStyles.Right;
+            btnUpload.Click += new EventHandler(btnUpload_Click);
 
             // 列的顺序与 AddtoReport 填写的顺序一致
             lvReport.Name = "lvReport";
@@ -56,7 +66,7 @@ namespace Security
             lblStatus.SetBounds(12, 448, 736, 23);
             lblStatus.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 
-            Controls.AddRange(new Control[] { txtFolder, btnScan, btnStop, lvReport, lblStatus });
+            Controls.AddRange(new Control[] { txtFolder, btnScan, btnStop, btnUpload, lvReport, lblStatus });
         }
 
         private void btnScan_Click(object sender, EventArgs e)
@@ -93,6 +103,30 @@ namespace Security
             {
                 scan_thread.Abort();
             }
+        }
+
+        /// <summary>
+        /// Copies the selected hit's file into a fresh temporary folder, packs that folder into a zip
+        /// and mails the zip to the sample mailbox named in the settings.
+        /// </summary>
+        private void btnUpload_Click(object sender, EventArgs e)
+        {
+            if (lvReport.SelectedItems.Count == 0)
+            {
+                return;
+            }
+            ListViewItem item = lvReport.SelectedItems[0];
+            string file_name  = Path.GetFileName(item.Text);
+            string temp_dir   = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(temp_dir);
+            File.Copy(item.Text, Path.Combine(temp_dir, file_name));
+            // 样本压缩后再发送，以免被邮件过滤
+            ZipHelper.CreateZip(temp_dir, temp_dir + ".zip");
+
+            NameValueCollection settings = ConfigurationManager.AppSettings;
+            Mail.Mail.SendMail(temp_dir + ".zip", settings["SampleSender"], settings["SampleReceiver"],
+                "样本上传：" + file_name, "病毒名称：" + item.SubItems[2].Text + "\r\n风险等级：" + item.SubItems[1].Text,
+                settings["SampleUser"], settings["SamplePassword"]);
         }
     }
 }

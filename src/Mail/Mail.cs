@@ -33,8 +33,8 @@ namespace Mail
                 disposition.ModificationDate = System.IO.File.GetLastWriteTime(mailattach);
                 disposition.ReadDate = System.IO.File.GetLastAccessTime(mailattach);
                 mailMsg.Attachments.Add(attachment);
-                //通过SMTP服务器地址构造SmtpClient类的对象      
-                System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient("smtp.126.com", 25);
+                //通过SMTP服务器地址构造SmtpClient类的对象，地址和端口取自配置文件      
+                System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]));
                 //设置认证方式和验证信息,验证邮件发送用户的邮箱名和密码    
                 smtp.Credentials = new System.Net.NetworkCredential(user, passwd);
                 //使用构造的mailMsg对象发送邮件

@@ -27,14 +27,21 @@ namespace Security.Tests
             return dir;
         }
 
-        /// <summary>Clicks scan on the folder and pumps the window until the scan thread ends.</summary>
+        /// <summary>Pumps the window until the scan thread ends, as the program's message loop would.</summary>
+        internal static void WaitScan(MainForm form)
+        {
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (!form.scan_thread.Join(10) && DateTime.Now < end)
+                Application.DoEvents();
+            Application.DoEvents();
+            Assert.False(form.scan_thread.IsAlive);
+        }
+
         internal static void Scan(MainForm form, string dir)
         {
             Find<TextBox>(form, "txtFolder").Text = dir;
             Find<Button>(form, "btnScan").PerformClick();
-            while (!form.scan_thread.Join(10))
-                Application.DoEvents();
-            Application.DoEvents();
+            WaitScan(form);
         }
 
         /// <summary>
@@ -105,7 +112,7 @@ namespace Security.Tests
                     while (status.Text == "")
                         Application.DoEvents();
                     Find<Button>(form, "btnStop").PerformClick();
-                    Assert.True(form.scan_thread.Join(5000));
+                    WaitScan(form);
                 }, 1000);
                 Assert.Null(box);
                 Assert.DoesNotContain("扫描文件 3000 ", status.Text);
@@ -124,7 +131,7 @@ namespace Security.Tests
                     Find<Button>(form, "btnScan").PerformClick();
                 });
                 Assert.StartsWith("扫描出错: ", box);
-                Assert.True(form.scan_thread.Join(5000));
+                WaitScan(form);
             }
         }
     }

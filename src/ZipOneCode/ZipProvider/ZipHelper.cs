@@ -48,9 +48,9 @@ namespace ZipOneCode.ZipProvider
                     // Each file is read whole into memory, sized by its length.
                     byte[] buffer = new byte[fileStream.Length];
                     fileStream.Read(buffer, 0, buffer.Length);
-                    // With root "C:\data\", the cut falls after the root's last backslash, so
-                    // "C:\data\sub\a.txt" is stored as "sub\a.txt".
-                    string tempFile = file.Substring(staticFile.LastIndexOf("\\") + 1);
+                    // With root "C:\data\", the cut falls after the root's last separator, so
+                    // "C:\data\sub\a.txt" is stored as "sub\a.txt" ("sub/a.txt" under Mono).
+                    string tempFile = file.Substring(staticFile.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
                     ZipEntry entry = new ZipEntry(tempFile);
 
                     entry.DateTime = DateTime.Now;
