@@ -1,6 +1,8 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -37,11 +39,15 @@ namespace Security.Tests
             Assert.False(form.scan_thread.IsAlive);
         }
 
-        internal static void Scan(MainForm form, string dir)
+        internal static void StartScan(MainForm form, string dir)
         {
             Find<TextBox>(form, "txtFolder").Text = dir;
             Find<Button>(form, "btnScan").PerformClick();
-            WaitScan(form);
+        }
+
+        private static string Row(ListViewItem item)
+        {
+            return string.Join("|", new[] { 0, 1, 2, 3, 4 }.Select(i => item.SubItems[i].Text));
         }
 
         /// <summary>
@@ -58,7 +64,7 @@ namespace Security.Tests
                 {
                     if (text == null && box.GetType().Name == "MessageBoxForm")
                     {
-                        text = (string)box.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(box);
+                        text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
                         box.BeginInvoke(new MethodInvoker(box.Close));
                     }
                 }
@@ -79,17 +85,14 @@ namespace Security.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                Scan(form, dir);
+                StartScan(form, dir);
+                WaitScan(form);
                 ListView report = Find<ListView>(form, "lvReport");
-                Assert.Equal(2, report.Items.Count);
-                ListViewItem eicar = report.Items[0];
-                Assert.Equal(new[] { Path.Combine(dir, "eicar.com"), "3", "EICAR-Test-File", "68", File.GetLastWriteTime(eicar.Text).ToString("yyyy-MM-dd") },
-                    new[] { eicar.SubItems[0].Text, eicar.SubItems[1].Text, eicar.SubItems[2].Text, eicar.SubItems[3].Text, eicar.SubItems[4].Text });
-                Assert.Equal(Color.Red, eicar.SubItems[2].ForeColor);
-                ListViewItem odd = report.Items[1];
-                Assert.Equal(Path.Combine(dir, "sub", "odd.bin"), odd.Text);
-                Assert.Equal("2", odd.SubItems[1].Text);
-                Assert.NotEqual(Color.Red, odd.SubItems[2].ForeColor);
+                string date = "|" + File.GetLastWriteTime(dir + "/eicar.com").ToString("yyyy-MM-dd");
+                Assert.Equal(new[] { dir + "/eicar.com|3|EICAR-Test-File|68" + date, dir + "/sub/odd.bin|2|Suspicious.Test-File|32" + date },
+                    report.Items.Cast<ListViewItem>().Select(Row));
+                Assert.Equal(Color.Red, report.Items[0].SubItems[2].ForeColor);
+                Assert.NotEqual(Color.Red, report.Items[1].SubItems[2].ForeColor);
                 Assert.Equal("扫描统计：扫描文件 3     可疑文件 2", Find<Label>(form, "lblStatus").Text);
             }
         }
@@ -107,8 +110,7 @@ namespace Security.Tests
                 Label status = Find<Label>(form, "lblStatus");
                 string box = CloseBox(delegate
                 {
-                    Find<TextBox>(form, "txtFolder").Text = dir;
-                    Find<Button>(form, "btnScan").PerformClick();
+                    StartScan(form, dir);
                     while (status.Text == "")
                         Application.DoEvents();
                     Find<Button>(form, "btnStop").PerformClick();
@@ -127,8 +129,7 @@ namespace Security.Tests
                 form.Show();
                 string box = CloseBox(delegate
                 {
-                    Find<TextBox>(form, "txtFolder").Text = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-                    Find<Button>(form, "btnScan").PerformClick();
+                    StartScan(form, Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()));
                 });
                 Assert.StartsWith("扫描出错: ", box);
                 WaitScan(form);

@@ -42,7 +42,8 @@ namespace Security.Tests
             using (MainForm form = new MainForm())
             {
                 form.Show();
-                ScanTests.Scan(form, dir);
+                ScanTests.StartScan(form, dir);
+                ScanTests.WaitScan(form);
                 ScanTests.Find<ListView>(form, "lvReport").Items[0].Selected = true;
                 Button upload = ScanTests.Find<Button>(form, "btnUpload");
 
