@@ -20,7 +20,7 @@ namespace Security
         private Button btnStop    = new Button();
         private Button btnUpload  = new Button();
         private ListView lvReport = new ListView();
-        private Label lblStatus   = new Label();
+        private Label lblStatus   = new StatusLabel();
 
         internal Thread scan_thread = null;
         private int file_cnt = 0;
@@ -102,6 +102,26 @@ namespace Security
             if (scan_thread != null && scan_thread.IsAlive)
             {
                 scan_thread.Abort();
+            }
+        }
+
+        /// <summary>
+        /// The status line that ScanBegin writes from the scan thread. Mono's WinForms crashes when
+        /// a label is written from another thread while the window draws it, so such a write is
+        /// handed on to the window's thread.
+        /// </summary>
+        private class StatusLabel : Label
+        {
+            public override string Text
+            {
+                get { return base.Text; }
+                set
+                {
+                    if (InvokeRequired)
+                        BeginInvoke(new MethodInvoker(delegate { base.Text = value; }));
+                    else
+                        base.Text = value;
+                }
             }
         }
 

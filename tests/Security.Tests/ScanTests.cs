@@ -60,8 +60,10 @@ namespace Security.Tests
             Timer timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                foreach (Form box in Application.OpenForms)
+                // By index: the box's own thread adds it to OpenForms while this runs.
+                for (int i = 0; i < Application.OpenForms.Count; i++)
                 {
+                    Form box = Application.OpenForms[i];
                     if (text == null && box.GetType().Name == "MessageBoxForm")
                     {
                         text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
@@ -111,8 +113,6 @@ namespace Security.Tests
                 string box = CloseBox(delegate
                 {
                     StartScan(form, dir);
-                    while (status.Text == "")
-                        Application.DoEvents();
                     Find<Button>(form, "btnStop").PerformClick();
                     WaitScan(form);
                 }, 1000);
