@@ -77,8 +77,7 @@ namespace Security
             file_cnt = 0;
             hit_cnt  = 0;
             lvReport.Items.Clear();
-            // Mono's WinForms is not thread-safe: the report is not redrawn while the scan thread
-            // adds to it, until the thread ends.
+            // Mono's WinForms is not thread-safe: the report is redrawn when the scan thread ends.
             lvReport.BeginUpdate();
             scan_thread = new Thread(delegate()
             {
@@ -106,9 +105,8 @@ namespace Security
         }
 
         /// <summary>
-        /// The status line that ScanBegin writes from the scan thread. Mono's WinForms crashes when
-        /// a label is written from another thread while the window draws it, so such a write is
-        /// handed on to the window's thread.
+        /// The status line, written by ScanBegin from the scan thread: Mono crashes on such writes
+        /// while the label is drawn, so they are handed on to the window's thread.
         /// </summary>
         private class StatusLabel : Label
         {
@@ -126,8 +124,8 @@ namespace Security
         }
 
         /// <summary>
-        /// Copies the selected hit's file into a fresh temporary folder, packs that folder into a zip
-        /// and mails the zip to the sample mailbox named in the settings.
+        /// Packs the selected hit's file into a temporary zip and mails it to the sample mailbox
+        /// named in the settings.
         /// </summary>
         private void btnUpload_Click(object sender, EventArgs e)
         {
@@ -137,14 +135,12 @@ namespace Security
             }
             ListViewItem item = lvReport.SelectedItems[0];
             string file_name  = Path.GetFileName(item.Text);
-            string temp_dir   = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-            Directory.CreateDirectory(temp_dir);
-            File.Copy(item.Text, Path.Combine(temp_dir, file_name));
+            string zip_file   = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".zip");
             // 样本压缩后再发送，以免被邮件过滤
-            ZipHelper.CreateZip(temp_dir, temp_dir + ".zip");
+            ZipHelper.CreateZip(item.Text, zip_file);
 
             NameValueCollection settings = ConfigurationManager.AppSettings;
-            Mail.Mail.SendMail(temp_dir + ".zip", settings["SampleSender"], settings["SampleReceiver"],
+            Mail.Mail.SendMail(zip_file, settings["SampleSender"], settings["SampleReceiver"],
                 "样本上传：" + file_name, "病毒名称：" + item.SubItems[2].Text + "\r\n风险等级：" + item.SubItems[1].Text,
                 settings["SampleUser"], settings["SamplePassword"]);
         }

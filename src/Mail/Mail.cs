@@ -13,9 +13,9 @@ namespace Mail
     {
         public static void SendMail(string file, string sendemail, string receiveemail, string subject, string body, string user, string passwd)
         {
+            System.Net.Mail.MailMessage mailMsg = null;
             try
             {
-                System.Net.Mail.MailMessage mailMsg = null;
                 mailMsg = new System.Net.Mail.MailMessage(sendemail, receiveemail);
                 //设置邮件的主题
                 mailMsg.Subject = subject;
@@ -35,6 +35,8 @@ namespace Mail
                 mailMsg.Attachments.Add(attachment);
                 //通过SMTP服务器地址构造SmtpClient类的对象，地址和端口取自配置文件      
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]));
+                //先以 STARTTLS 加密连接，用户名和密码不以明文发送
+                smtp.EnableSsl = true;
                 //设置认证方式和验证信息,验证邮件发送用户的邮箱名和密码    
                 smtp.Credentials = new System.Net.NetworkCredential(user, passwd);
                 //使用构造的mailMsg对象发送邮件
@@ -46,6 +48,11 @@ namespace Mail
                 // Any failure, from a missing file to a rejected login, ends here and only its
                 // message is shown.
                 MessageBox.Show(err.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+            }
+            finally
+            {
+                //释放附件，样本文件不再被占用
+                if (mailMsg != null) mailMsg.Attachments.Dispose();
             }
             
         }

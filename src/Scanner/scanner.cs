@@ -52,13 +52,13 @@ namespace Scanner
 
 
         /// <summary>
-        /// The native scanner takes the path as UTF-8 bytes. The string is first encoded in the
-        /// system ANSI code page, then converted from that code page to UTF-8.
+        /// The native scanner takes the path as zero-terminated UTF-8 bytes. The string and its
+        /// terminating zero are first encoded as UTF-16, then converted from UTF-16 to UTF-8.
         /// </summary>
         private static byte[] ToUTF8(string str)
         {
-            byte[] bb1 = Encoding.Default.GetBytes(str);                       
-            byte[] bb2 = Encoding.Convert(Encoding.Default, Encoding.UTF8,bb1);
+            byte[] bb1 = Encoding.Unicode.GetBytes(str + "\0");                       
+            byte[] bb2 = Encoding.Convert(Encoding.Unicode, Encoding.UTF8,bb1);
             return bb2;
         }
 

@@ -1,9 +1,8 @@
 /*
  * Stand-in for the native scan engine wscan.dll, which can't be had here. Built by
  * src/Security.csproj into libwscan.so beside Security.exe; Mono maps DllImport("wscan.dll") to it.
- * It holds only the calls scanner.cs makes, plus create and free: each file's bytes are searched
- * for a small table of signatures, and the engine's log manager counts files and hits and records
- * the threats, each also written as one line to standard output.
+ * It searches each file for a small table of signatures; the log counts files and hits and keeps
+ * the threats, each also printed as one line.
  */
 #define _GNU_SOURCE
 #include <stdio.h>

@@ -24,7 +24,7 @@ namespace Security.Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(dir, "sub"));
             File.WriteAllText(Path.Combine(dir, "clean.txt"), "nothing here");
-            File.WriteAllText(Path.Combine(dir, "eicar.com"), Eicar);
+            File.WriteAllText(Path.Combine(dir, "病毒.com"), Eicar);
             File.WriteAllText(Path.Combine(dir, "sub", "odd.bin"), "xx WSCAN-SUSPICIOUS-TEST-FILE xx");
             return dir;
         }
@@ -90,8 +90,8 @@ namespace Security.Tests
                 StartScan(form, dir);
                 WaitScan(form);
                 ListView report = Find<ListView>(form, "lvReport");
-                string date = "|" + File.GetLastWriteTime(dir + "/eicar.com").ToString("yyyy-MM-dd");
-                Assert.Equal(new[] { dir + "/eicar.com|3|EICAR-Test-File|68" + date, dir + "/sub/odd.bin|2|Suspicious.Test-File|32" + date },
+                string date = "|" + File.GetLastWriteTime(dir + "/病毒.com").ToString("yyyy-MM-dd");
+                Assert.Equal(new[] { dir + "/病毒.com|3|EICAR-Test-File|68" + date, dir + "/sub/odd.bin|2|Suspicious.Test-File|32" + date },
                     report.Items.Cast<ListViewItem>().Select(Row));
                 Assert.Equal(Color.Red, report.Items[0].SubItems[2].ForeColor);
                 Assert.NotEqual(Color.Red, report.Items[1].SubItems[2].ForeColor);

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
@@ -20,7 +22,9 @@ namespace Security.Tests
             start.RedirectStandardOutput = true;
             using (Process smtp = Process.Start(start))
             {
-                smtp.StandardOutput.ReadLine();
+                // Trusts only the stand-in's own certificate.
+                string cert = new X509Certificate(smtp.StandardOutput.ReadLine().Split(' ')[4]).GetCertHashString();
+                ServicePointManager.ServerCertificateValidationCallback = (s, c, chain, errors) => c.GetCertHashString() == cert;
                 try
                 {
                     return ScanTests.CloseBox(upload.PerformClick);
@@ -58,7 +62,7 @@ namespace Security.Tests
                 using (ZipFile zip = new ZipFile(new MemoryStream(Convert.FromBase64String(attachment.Groups[1].Value))))
                 {
                     Assert.Equal(1, zip.Count);
-                    Assert.Equal("eicar.com", zip[0].Name);
+                    Assert.Equal("病毒.com", zip[0].Name);
                     Assert.Equal(ScanTests.Eicar, new StreamReader(zip.GetInputStream(zip[0])).ReadToEnd());
                 }
             }

@@ -13,26 +13,32 @@ namespace ZipOneCode.ZipProvider
         /// <param name="destinationZipFilePath">打包后的文件路径</param>
         public static void CreateZip(string sourceFilePath, string destinationZipFilePath)
         {
-            // Forces a trailing separator so the root works as a prefix for entry names; for
-            // example, "C:\data" becomes "C:\data\".
-            if (sourceFilePath[sourceFilePath.Length - 1] != System.IO.Path.DirectorySeparatorChar)
+            // A folder gets a trailing separator so the root works as a prefix for entry names; for
+            // example, "C:\data" becomes "C:\data\". A single file is stored under its own name.
+            if (Directory.Exists(sourceFilePath) && sourceFilePath[sourceFilePath.Length - 1] != System.IO.Path.DirectorySeparatorChar)
                 sourceFilePath += System.IO.Path.DirectorySeparatorChar;
             ZipOutputStream zipStream = new ZipOutputStream(File.Create(destinationZipFilePath));
             // Compression level on SharpZipLib's 0–9 scale.
             zipStream.SetLevel(6);
             // The root is passed unchanged as staticFile so that every nested file's entry name is
             // taken relative to it.
-            CreateZipFiles(sourceFilePath, zipStream, sourceFilePath);
-            // Finish writes the archive's central directory; Close then closes the stream and the
-            // file under it.
-            zipStream.Finish();
-            zipStream.Close();
+            try
+            {
+                CreateZipFiles(sourceFilePath, zipStream, sourceFilePath);
+                // Finish writes the archive's central directory; Close then closes the stream and
+                // the file under it, also when packing fails.
+                zipStream.Finish();
+            }
+            finally
+            {
+                zipStream.Close();
+            }
         }
 
         #region 打包帮助相关函数
         private static void CreateZipFiles(string sourceFilePath, ZipOutputStream zipStream,string staticFile)
         {
-            string[] filesArray = Directory.GetFileSystemEntries(sourceFilePath);
+            string[] filesArray = Directory.Exists(sourceFilePath) ? Directory.GetFileSystemEntries(sourceFilePath) : new string[] { sourceFilePath };
             
             foreach (string file in filesArray)
             {
