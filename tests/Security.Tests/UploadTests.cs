@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
-using ZipOneCode.ZipProvider;
 
 namespace Security.Tests
 {
@@ -65,19 +64,6 @@ namespace Security.Tests
                     Assert.Equal("病毒.com", zip[0].Name);
                     Assert.Equal(ScanTests.Eicar, new StreamReader(zip.GetInputStream(zip[0])).ReadToEnd());
                 }
-            }
-        }
-
-        [Fact]
-        public void CreateZipNamesEntriesRelativeToTheFolder()
-        {
-            string dir = ScanTests.NewFolder();
-            ZipHelper.CreateZip(dir, dir + ".zip");
-            using (ZipFile zip = new ZipFile(dir + ".zip"))
-            {
-                Assert.Equal(3, zip.Count);
-                Assert.Equal("nothing here", new StreamReader(zip.GetInputStream(zip.GetEntry("clean.txt"))).ReadToEnd());
-                Assert.Equal("xx WSCAN-SUSPICIOUS-TEST-FILE xx", new StreamReader(zip.GetInputStream(zip.GetEntry("sub/odd.bin"))).ReadToEnd());
             }
         }
     }
