@@ -57,9 +57,8 @@ namespace Scanner
         /// </summary>
         private static byte[] ToUTF8(string str)
         {
-            byte[] bb1 = Encoding.Unicode.GetBytes(str + "\0");                       
-            byte[] bb2 = Encoding.Convert(Encoding.Unicode, Encoding.UTF8,bb1);
-            return bb2;
+            byte[] utf16 = Encoding.Unicode.GetBytes(str + "\0");                       
+            return Encoding.Convert(Encoding.Unicode, Encoding.UTF8, utf16);
         }
 
         private static void AddtoReport(string file_name, int risk_level, string class_name, long file_size, string last_write_time, ListView report_view)
