@@ -22,16 +22,15 @@ namespace Mail
                 //设置邮件内容
                 mailMsg.Body = body;
                 //给邮件添加附件
-                string mailattach = file;
                 // The file is attached as generic binary, so the receiving side gets raw bytes
                 // regardless of the file's extension.
-                System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(mailattach, "application/octet-stream");
+                System.Net.Mail.Attachment attachment = new System.Net.Mail.Attachment(file, "application/octet-stream");
                 System.Net.Mime.ContentDisposition disposition = attachment.ContentDisposition;
                 // Copies the file's creation, write and access times into the attachment header so
                 // the receiver sees the sample's original dates.
-                disposition.CreationDate = System.IO.File.GetCreationTime(mailattach);
-                disposition.ModificationDate = System.IO.File.GetLastWriteTime(mailattach);
-                disposition.ReadDate = System.IO.File.GetLastAccessTime(mailattach);
+                disposition.CreationDate = System.IO.File.GetCreationTime(file);
+                disposition.ModificationDate = System.IO.File.GetLastWriteTime(file);
+                disposition.ReadDate = System.IO.File.GetLastAccessTime(file);
                 mailMsg.Attachments.Add(attachment);
                 //通过SMTP服务器地址构造SmtpClient类的对象，地址和端口取自配置文件      
                 System.Net.Mail.SmtpClient smtp = new System.Net.Mail.SmtpClient(System.Configuration.ConfigurationManager.AppSettings["SmtpHost"], int.Parse(System.Configuration.ConfigurationManager.AppSettings["SmtpPort"]));
