@@ -20,7 +20,7 @@ namespace ZipOneCode.ZipProvider
             ZipOutputStream zipStream = new ZipOutputStream(File.Create(destinationZipFilePath));
             // Compression level on SharpZipLib's 0–9 scale.
             zipStream.SetLevel(6);
-            // The root is passed unchanged as staticFile so that every nested file's entry name is
+            // The root is passed unchanged as rootPath so that every nested file's entry name is
             // taken relative to it.
             try
             {
@@ -36,7 +36,7 @@ namespace ZipOneCode.ZipProvider
         }
 
         #region 打包帮助相关函数
-        private static void CreateZipFiles(string sourceFilePath, ZipOutputStream zipStream,string staticFile)
+        private static void CreateZipFiles(string sourceFilePath, ZipOutputStream zipStream,string rootPath)
         {
             string[] filesArray = Directory.Exists(sourceFilePath) ? Directory.GetFileSystemEntries(sourceFilePath) : new string[] { sourceFilePath };
             
@@ -44,7 +44,7 @@ namespace ZipOneCode.ZipProvider
             {
                 if (Directory.Exists(file))                     //如果当前是文件夹，递归
                 {
-                    CreateZipFiles(file, zipStream,staticFile);
+                    CreateZipFiles(file, zipStream,rootPath);
                 }
 
                 else                                            //如果是文件，开始压缩
@@ -56,8 +56,8 @@ namespace ZipOneCode.ZipProvider
                     fileStream.Read(buffer, 0, buffer.Length);
                     // With root "C:\data\", the cut falls after the root's last separator, so
                     // "C:\data\sub\a.txt" is stored as "sub\a.txt" ("sub/a.txt" under Mono).
-                    string tempFile = file.Substring(staticFile.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
-                    ZipEntry entry = new ZipEntry(tempFile);
+                    string entryName = file.Substring(rootPath.LastIndexOf(System.IO.Path.DirectorySeparatorChar) + 1);
+                    ZipEntry entry = new ZipEntry(entryName);
 
                     entry.DateTime = DateTime.Now;
                     entry.Size = fileStream.Length;
